@@ -35,8 +35,8 @@ namespace SysaRio
         {
             //Get the starting directory
             string openfile = Assembly.GetExecutingAssembly().CodeBase;
-            openfile = openfile.Substring(8).Replace("/", "\\");
-            outputDir = openfile.Substring(0, openfile.LastIndexOf("\\")) + "\\Images\\";
+            openfile = new Uri(openfile).LocalPath;
+            outputDir = Path.Combine(Path.GetDirectoryName(openfile), "Images") + Path.DirectorySeparatorChar;
             if (!Directory.Exists(outputDir)) Directory.CreateDirectory(outputDir);
 
             //setup the processing
@@ -61,7 +61,7 @@ namespace SysaRio
 
         void spoolerListener_OnDeleteFile(Guid callerID, string sFileName)
         {
-            string folder = outputDir + callerID.ToString() + "\\";
+            string folder = outputDir + callerID.ToString() + Path.DirectorySeparatorChar;
             string fName = folder + sFileName;
             if (!IsInsideFolder(folder, fName)) return;
             if (File.Exists(fName)) File.Delete(fName);
@@ -72,7 +72,7 @@ namespace SysaRio
             try
             {
                 string root = Path.GetFullPath(folder);
-                if (!root.EndsWith("\\")) root += "\\";
+                if (!root.EndsWith(Path.DirectorySeparatorChar.ToString())) root += Path.DirectorySeparatorChar;
                 return Path.GetFullPath(path).StartsWith(root, StringComparison.OrdinalIgnoreCase);
             }
             catch
@@ -187,7 +187,7 @@ namespace SysaRio
         private void spoolerListener_OnAddConvert(Guid callerID, string URL, string outputFileName)
         {
             //create the output folder
-            string folder = outputDir + callerID.ToString() + "\\";
+            string folder = outputDir + callerID.ToString() + Path.DirectorySeparatorChar;
             if (!Directory.Exists(folder)) Directory.CreateDirectory(folder);
 
             //Create and save the process
