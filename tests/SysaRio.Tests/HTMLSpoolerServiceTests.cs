@@ -1,5 +1,6 @@
 using System;
 using System.Configuration;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.ServiceModel;
@@ -55,6 +56,15 @@ namespace SysaRio.Tests
             Assert.Equal(0, client.GetWaitingCount(caller));
         }
 
+        // The converter is looked up on PATH, so a test can point it elsewhere for a while
+        void WithPath(string path, Action action)
+        {
+            string old = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", path);
+            try { action(); }
+            finally { Environment.SetEnvironmentVariable("PATH", old); }
+        }
+
         [Fact]
         public void AddItemConvertsEachPageIntoTheCallersFolder()
         {
@@ -64,6 +74,20 @@ namespace SysaRio.Tests
             Assert.Equal(0, client.GetWaitingCount(Guid.NewGuid()));
             WaitUntilDone();
             Assert.Equal(new[] { Path.Combine(folder, "a.jpg"), Path.Combine(folder, "b.jpg") }, client.GetReadyItems(caller).OrderBy(f => f));
+        }
+
+        [Fact]
+        public void AConverterThatWritesMuchOutputStillFinishes()
+        {
+            string converter = Path.Combine(pages, "LorlevoHTMLConverter.exe");
+            File.WriteAllText(converter, "#!/bin/sh\nhead -c 200000 /dev/zero\nhead -c 200000 /dev/zero >&2\n");
+            Process.Start("chmod", "+x " + converter).WaitForExit();
+            WithPath(pages + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"), () =>
+            {
+                client.AddItem(caller, Page("one"), "a.jpg");
+                Thread.Sleep(1500);
+            });
+            WaitUntilDone();
         }
 
         [Fact]
@@ -79,6 +103,11 @@ namespace SysaRio.Tests
         [Fact]
         public void OnStopEndsARunningConversion()
         {
+            WithPath(pages, () =>
+            {
+                client.AddItem(caller, Page("one"), "not-started.jpg");
+                Thread.Sleep(1500);
+            });
             client.AddItem(caller, Page("one"), "a.jpg");
             Thread.Sleep(1500);
             service.CallOnStop();

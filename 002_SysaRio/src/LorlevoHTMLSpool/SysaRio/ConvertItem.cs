@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Threading.Tasks;
 
 namespace SysaRio
 {
@@ -47,6 +48,7 @@ namespace SysaRio
         bool mSuccess = false;
 
         Process pr = null;
+        Task<string> mErrorRead;
         public ConvertItem(string URL, string outputPath)
         {
             mURL = URL;
@@ -66,6 +68,8 @@ namespace SysaRio
             pr.StartInfo.RedirectStandardOutput = true;
             pr.StartInfo.RedirectStandardError = true;
             pr.Start();
+            pr.BeginOutputReadLine();
+            mErrorRead = pr.StandardError.ReadToEndAsync();
         }
 
         bool getCompleted()
@@ -82,7 +86,7 @@ namespace SysaRio
 
 
             //Pull the error
-            mError = pr.StandardError.ReadToEnd();
+            mError = mErrorRead.Result;
             mSuccess = (pr.ExitCode == 0);
             pr = null;
             return true;
@@ -92,11 +96,11 @@ namespace SysaRio
 
         public void Dispose()
         {
-            if (pr != null && !pr.HasExited)
+            if (pr != null)
             {
                 try
                 {
-                    pr.Kill();
+                    if (!pr.HasExited) pr.Kill();
                 }
                 catch { }
             }

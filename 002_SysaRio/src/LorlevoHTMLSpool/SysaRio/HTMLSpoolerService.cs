@@ -87,38 +87,41 @@ namespace SysaRio
             try
             {
                 //Check for active items
-                for (int x = activeList.Count - 1; x >= 0; x--)
+                lock (locker)
                 {
-                    try
+                    for (int x = activeList.Count - 1; x >= 0; x--)
                     {
-                        var ci = activeList[x];
-                        if (ci.Completed)
-                            activeList.RemoveAt(x);
-                        else
+                        try
                         {
-                            //Check the timeout
-                            TimeSpan ts = DateTime.Now - ci.StartTime;
-                            if (ts.TotalMinutes > maxWaitTime)
-                            {
-                                ci.Dispose();
+                            var ci = activeList[x];
+                            if (ci.Completed)
                                 activeList.RemoveAt(x);
+                            else
+                            {
+                                //Check the timeout
+                                TimeSpan ts = DateTime.Now - ci.StartTime;
+                                if (ts.TotalMinutes > maxWaitTime)
+                                {
+                                    ci.Dispose();
+                                    activeList.RemoveAt(x);
+                                }
                             }
                         }
+                        catch { }
                     }
-                    catch { }
-                }
 
-                //More active items?
-                while (activeList.Count < maxActiveItems)
-                {
-                    if (waitList.Count > 0)
+                    //More active items?
+                    while (activeList.Count < maxActiveItems)
                     {
-                        var ci = waitList[0];
-                        activeList.Add(ci);
-                        waitList.RemoveAt(0);
-                        ci.Run();
+                        if (waitList.Count > 0)
+                        {
+                            var ci = waitList[0];
+                            activeList.Add(ci);
+                            waitList.RemoveAt(0);
+                            ci.Run();
+                        }
+                        else break;
                     }
-                    else break;
                 }
 
                 //Last - check for files in the ouput directory that are too old
@@ -163,24 +166,27 @@ namespace SysaRio
         void spoolerListener_OnWaitingCount(Guid callerID, SimpleArgument arg)
         {
             //Initialize the count and check the wait list
-            arg.waitingCount = 0;
-            for (int x = 0; x < waitList.Count; x++)
+            lock (locker)
             {
-                try
+                arg.waitingCount = 0;
+                for (int x = 0; x < waitList.Count; x++)
                 {
-                    if (waitList[x].CallerID == callerID)
-                        arg.waitingCount++;
+                    try
+                    {
+                        if (waitList[x].CallerID == callerID)
+                            arg.waitingCount++;
+                    }
+                    catch { }
                 }
-                catch { }
-            }
-            for (int x = 0; x < activeList.Count; x++)
-            {
-                try
+                for (int x = 0; x < activeList.Count; x++)
                 {
-                    if (activeList[x].CallerID == callerID)
-                        arg.waitingCount++;
+                    try
+                    {
+                        if (activeList[x].CallerID == callerID)
+                            arg.waitingCount++;
+                    }
+                    catch { }
                 }
-                catch { }
             }
         }
 
@@ -194,7 +200,7 @@ namespace SysaRio
             if (!IsInsideFolder(folder, folder + outputFileName)) return;
             var cpr = new ConvertItem(URL, folder + outputFileName);
             cpr.CallerID = callerID;
-            waitList.Add(cpr);
+            lock (locker) waitList.Add(cpr);
         }
 
         protected override void OnStop()
