@@ -34,9 +34,9 @@ namespace SysaRio
         protected override void OnStart(string[] args)
         {
             //Get the starting directory
-            string openfile = Assembly.GetExecutingAssembly().CodeBase;
-            openfile = new Uri(openfile).LocalPath;
-            outputDir = Path.Combine(Path.GetDirectoryName(openfile), "Images") + Path.DirectorySeparatorChar;
+            string assemblyPath = Assembly.GetExecutingAssembly().CodeBase;
+            assemblyPath = new Uri(assemblyPath).LocalPath;
+            outputDir = Path.Combine(Path.GetDirectoryName(assemblyPath), "Images") + Path.DirectorySeparatorChar;
             if (!Directory.Exists(outputDir)) Directory.CreateDirectory(outputDir);
 
             //setup the processing
