@@ -158,8 +158,7 @@ namespace SysaRio
             }
             catch
             {
-                string[] x = new string[0];
-                arg.readyItems = x;
+                arg.readyItems = new string[0];
             }
         }
 
